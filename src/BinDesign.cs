@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Numerics;
 
 namespace LostAndFound {
+    internal enum BinMaterial { Steel, Interior, Dark, Amber, Lens }
+
+    internal enum BinPivot { Root, Lid, Pedal }
+
     /// <summary>
     /// Mesh is in its pivot's space. Lid parts are offset by -LidHinge, and Pedal parts are built
     /// around the origin.

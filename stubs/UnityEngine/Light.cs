@@ -1,0 +1,26 @@
+// Stand-in for Unity's engine (Light), written for this project: holds the settings; nothing is lit.
+namespace UnityEngine;
+
+public enum LightType
+{
+    Spot = 0,
+    Directional = 1,
+    Point = 2,
+    Area = 3,
+}
+
+public enum LightShadows
+{
+    None = 0,
+    Hard = 1,
+    Soft = 2,
+}
+
+public sealed class Light : Behaviour
+{
+    public LightType type { get; set; } = LightType.Point;
+    public Color color { get; set; } = Color.white;
+    public float range { get; set; } = 10f;
+    public float intensity { get; set; } = 1f;
+    public LightShadows shadows { get; set; } = LightShadows.None;
+}
