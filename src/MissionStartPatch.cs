@@ -7,8 +7,14 @@ namespace LostAndFound
     static class MissionStartPatch
     {
         /// <summary>
-        /// Starts a new mission's tracking before the floor is generated.
+        /// Starts a new mission's tracking before the floor is generated. The floor is generated
+        /// on every peer when landing starts, so clients latch landing here.
         /// </summary>
-        [HarmonyPrefix] static void Prefix() => Plugin.Instance.Recovery.BeginMission();
+        [HarmonyPrefix]
+        static void Prefix()
+        {
+            Plugin.Instance.Recovery.BeginMission();
+            Plugin.Instance.ClientLanding();
+        }
     }
 }

@@ -37,19 +37,25 @@ public class StartOfRound : NetworkBehaviour
     public AllItemsList allItemsList;
     public PlayerControllerB[] allPlayerScripts;
     public PlayerControllerB localPlayerController;
-    float landedAt = -1f;
+    float landingStartedAt = -1f;
 
     void Awake() => Instance = this;
 
+    /// <summary>
+    /// A landing ship leaves orbit 1.5 s after the lever is pulled and is down 1.5 s later.
+    /// </summary>
     void Update()
     {
-        if (landedAt < 0f || Time.time < landedAt) return;
-        landedAt = -1f;
+        if (landingStartedAt < 0f) return;
+        float elapsed = Time.time - landingStartedAt;
+        if (elapsed >= 1.5f) inShipPhase = false;
+        if (elapsed < 3f) return;
         shipHasLanded = true;
+        landingStartedAt = -1f;
     }
 
     /// <summary>
-    /// The host pulls the lever: every peer starts landing, and the ship is down two seconds later.
+    /// The host pulls the lever: every peer generates the moon and starts landing.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGame()
@@ -61,9 +67,8 @@ public class StartOfRound : NetworkBehaviour
     public void StartGameClientRpc()
     {
         if (SendClientRpc(new object[0])) return;
-        inShipPhase = false;
         RoundManager.Instance.GenerateNewFloor();
-        landedAt = Time.time + 2f;
+        landingStartedAt = Time.time;
     }
 
     public void EndGameClientRpc()
