@@ -96,6 +96,7 @@ public class StartOfRound : NetworkBehaviour
         if (SendClientRpc(new object[0])) return;
         shipHasLanded = shipIsLeaving = false;
         inShipPhase = true;
+        landingStartedAt = -1f;
         ReviveDeadPlayers();
         if (IsServer) GameNetworkManager.Instance.SaveItemsInShip();
     }
