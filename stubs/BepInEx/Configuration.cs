@@ -27,7 +27,7 @@ namespace BepInEx.Configuration
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description;
             AcceptableValues = acceptableValues;

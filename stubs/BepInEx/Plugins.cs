@@ -43,7 +43,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -108,7 +107,7 @@ namespace BepInEx.Bootstrap
                     continue;
                 }
                 log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = ready.Assembly.Location };
+                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
                 try { manager.AddComponent(ready); }
                 catch (Exception error)
                 {
@@ -132,7 +131,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
     }
 }

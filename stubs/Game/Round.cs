@@ -36,7 +36,6 @@ public class StartOfRound : NetworkBehaviour
     public Dictionary<int, GameObject> SpawnedShipUnlockables = new Dictionary<int, GameObject>();
     public AllItemsList allItemsList;
     public PlayerControllerB[] allPlayerScripts;
-    public PlayerControllerB localPlayerController;
     float landingStartedAt = -1f;
 
     void Awake() => Instance = this;

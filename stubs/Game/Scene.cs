@@ -73,11 +73,10 @@ public static class GameScene
             player.transform.position = inside.bounds.center + new Vector3(-4f, 0f, index * .5f);
             return player;
         }).ToArray();
-        round.localPlayerController = round.allPlayerScripts[network.LocalClientId];
-        round.localPlayerController.isPlayerControlled = true;
         var saves = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         saves.currentSaveFileName = saveFileName;
-        saves.localPlayerController = round.localPlayerController;
+        saves.localPlayerController = round.allPlayerScripts[network.LocalClientId];
+        saves.localPlayerController.isPlayerControlled = true;
         Networked("ShipBuildModeManager", 5).AddComponent<ShipBuildModeManager>();
         // The terminal wakes once its store is filled, as a scene object would.
         var terminalObject = Networked("Terminal", 4);

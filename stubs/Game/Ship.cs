@@ -10,7 +10,6 @@ public class TerminalNode : ScriptableObject
 {
     public int shipUnlockableID = -1;
     public int itemCost;
-    public string displayText;
 }
 
 public class TerminalNodesList : ScriptableObject

@@ -61,7 +61,6 @@ namespace LethalLib.Modules
                 node.name = unlockable.unlockableName + " store node";
                 node.shipUnlockableID = unlockables.Count - 1;
                 node.itemCost = price;
-                node.displayText = $"You have requested to order the {unlockable.unlockableName}.";
                 terminal.terminalNodes.terminalNodes.Add(node);
             }
         }

@@ -6,37 +6,34 @@ using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced, ReliableFragmentedSequenced }
 
     public sealed class FastBufferWriter : IDisposable
     {
         readonly byte[] buffer;
 
-        public int Position { get; private set; }
-        public int Length => Position;
-        public int Capacity => buffer.Length;
+        int position;
 
-        public FastBufferWriter(int size, Unity.Collections.Allocator allocator, int maxSize = -1) { buffer = new byte[size]; }
+        public FastBufferWriter(int size, Unity.Collections.Allocator allocator) { buffer = new byte[size]; }
 
         void Write(ReadOnlySpan<byte> bytes)
         {
-            if (Position + bytes.Length > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
-            bytes.CopyTo(buffer.AsSpan(Position));
-            Position += bytes.Length;
+            if (position + bytes.Length > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
+            bytes.CopyTo(buffer.AsSpan(position));
+            position += bytes.Length;
         }
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged =>
             Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref Unsafe.AsRef(in value), 1)));
 
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) =>
-            Write(value.AsSpan(offset, size < 0 ? value.Length - offset : size));
+        public void WriteBytesSafe(byte[] value) => Write(value);
 
-        public byte[] ToArray() => buffer.AsSpan(0, Position).ToArray();
+        internal byte[] ToArray() => buffer.AsSpan(0, position).ToArray();
 
         public void Dispose() { }
     }
@@ -62,7 +59,7 @@ namespace Unity.Netcode
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(Read(Unsafe.SizeOf<T>()));
 
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) => Read(size).CopyTo(value.AsSpan(offset));
+        public void ReadBytesSafe(ref byte[] value, int size) => Read(size).CopyTo(value);
 
         public void Dispose() { }
     }

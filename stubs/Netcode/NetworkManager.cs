@@ -21,10 +21,7 @@ namespace Unity.Netcode
         public static void Receive(ulong sender, byte[] frame) => Inbox.Enqueue((sender, frame));
     }
 
-    public class NetworkClient
-    {
-        public ulong ClientId;
-    }
+    public class NetworkClient { }
 
     public class NetworkSpawnManager
     {
@@ -54,8 +51,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -79,7 +74,7 @@ namespace Unity.Netcode
         void Begin(ulong localId)
         {
             LocalClientId = localId;
-            IsClient = IsListening = true;
+            IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager();
         }
@@ -87,8 +82,8 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             Begin(ServerClientId);
-            IsServer = IsHost = IsConnectedClient = true;
-            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+            IsServer = IsConnectedClient = true;
+            ConnectedClients[ServerClientId] = new NetworkClient();
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
@@ -169,7 +164,7 @@ namespace Unity.Netcode
             switch ((Kind)reader.ReadByte())
             {
                 case Kind.Connect when IsServer:
-                    ConnectedClients[sender] = new NetworkClient { ClientId = sender };
+                    ConnectedClients[sender] = new NetworkClient();
                     SendFrame(sender, Frame(Kind.Approve, writer => { }));
                     foreach (var spawned in SpawnManager.SpawnedObjects.Values.Where(spawned => spawned && !spawned.IsSceneObject).OrderBy(spawned => spawned.NetworkObjectId).ToArray())
                         SendFrame(sender, SpawnFrame(spawned));

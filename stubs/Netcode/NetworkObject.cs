@@ -38,7 +38,7 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void Spawn(bool destroyWithScene = false)
+        public void Spawn()
         {
             var manager = NetworkManager.Singleton;
             if (!manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects");
@@ -71,7 +71,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId;
 
         public NetworkObjectReference(NetworkObject networkObject) { NetworkObjectId = networkObject.NetworkObjectId; }
-        public NetworkObjectReference(GameObject gameObject) : this(gameObject.GetComponent<NetworkObject>()) { }
 
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
@@ -93,8 +92,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject.OwnerClientId;
         public bool IsOwner => NetworkObject && NetworkObject.IsOwner;
         public bool IsServer => NetworkManager && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager && NetworkManager.IsHost;
-        public bool IsClient => NetworkManager && NetworkManager.IsClient;
 
         /// <summary>
         /// Stand-in only. A ServerRpc method starts with <c>if (SendServerRpc(args)) return;</c>: a

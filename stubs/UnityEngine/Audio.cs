@@ -9,7 +9,6 @@ public enum AudioRolloffMode
 {
     Logarithmic = 0,
     Linear = 1,
-    Custom = 2,
 }
 
 public sealed class AudioClip : Object
@@ -43,20 +42,10 @@ public sealed class AudioClip : Object
         Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
         return true;
     }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (data is null || offsetSamples < 0 || offsetSamples > samples) return false;
-        int start = offsetSamples * channels;
-        Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
-        return true;
-    }
 }
 
 public sealed class AudioSource : Behaviour
 {
-    private float playingUntil = float.NegativeInfinity;
-
     public AudioClip clip { get; set; }
     public bool playOnAwake { get; set; } = true;
     public float spatialBlend { get; set; }
@@ -66,15 +55,9 @@ public sealed class AudioSource : Behaviour
     public float dopplerLevel { get; set; } = 1f;
     public float volume { get; set; } = 1f;
 
-    /// <summary>
-    /// True from Play until the clip's length has passed in Time.time.
-    /// </summary>
-    public bool isPlaying => Time.time < playingUntil;
-
     public void Play()
     {
         if (!clip) return;
-        playingUntil = Time.time + clip.length;
         EngineLoop.Print("\u266a " + clip.name + " (" + clip.length.ToString("F2", CultureInfo.InvariantCulture) + " s) at " + transform.position);
     }
 }

@@ -27,18 +27,5 @@ public struct Bounds
         set => extentsValue = value * 0.5f;
     }
 
-    public Vector3 extents
-    {
-        get => extentsValue;
-        set => extentsValue = value;
-    }
-
     public Vector3 min => centerValue - extentsValue;
-    public Vector3 max => centerValue + extentsValue;
-
-    public bool Contains(Vector3 point)
-    {
-        Vector3 low = min, high = max;
-        return point.x >= low.x && point.x <= high.x && point.y >= low.y && point.y <= high.y && point.z >= low.z && point.z <= high.z;
-    }
 }

@@ -24,7 +24,6 @@ public struct Color
 
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     public static Color operator *(Color color, float factor) =>
         new Color(color.r * factor, color.g * factor, color.b * factor, color.a * factor);

@@ -12,12 +12,6 @@ public class Component : Object
     public GameObject gameObject => owner;
     public Transform transform => owner?.transform;
 
-    public string tag
-    {
-        get => gameObject.tag;
-        set => gameObject.tag = value;
-    }
-
     private protected override string GetName() => owner is null ? base.GetName() : owner.name;
 
     private protected override void SetName(string value)
@@ -26,10 +20,7 @@ public class Component : Object
         else owner.name = value;
     }
 
-    public bool CompareTag(string tag) => gameObject.CompareTag(tag);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -51,8 +42,6 @@ public class Behaviour : Component
         get => enabledState;
         set => enabledState = value;
     }
-
-    public bool isActiveAndEnabled => enabledState && gameObject is not null && gameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour

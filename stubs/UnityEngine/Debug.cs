@@ -4,7 +4,6 @@ namespace UnityEngine;
 public static class Debug
 {
     public static void Log(object message) => EngineLoop.Print(Text(message));
-    public static void LogWarning(object message) => EngineLoop.Print("Warning: " + Text(message));
     public static void LogError(object message) => EngineLoop.Print("Error: " + Text(message));
 
     private static string Text(object message) => message?.ToString() ?? "Null";

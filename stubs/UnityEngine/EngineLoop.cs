@@ -29,8 +29,7 @@ public static class EngineLoop
     {
         clock += deltaTime;
         Time.time = Time.unscaledTime = (float)clock;
-        Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-        Time.frameCount++;
+        Time.unscaledDeltaTime = deltaTime;
         BeforeUpdate?.Invoke();
         foreach (var behaviour in Object.Live<Behaviour>())
         {

@@ -11,18 +11,11 @@ public sealed class GameObject : Object
     internal readonly List<Component> components = new();
     private bool active = true;
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;
         transform = new Transform();
         Attach(transform);
-    }
-
-    public GameObject(string name, params Type[] components) : this(name)
-    {
-        foreach (var type in components) AddComponent(type);
     }
 
     public Transform transform { get; }
@@ -37,8 +30,6 @@ public sealed class GameObject : Object
         active = value;
         if (value) WakeTree();
     }
-
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -64,14 +55,6 @@ public sealed class GameObject : Object
         foreach (var component in components)
             if (type.IsInstanceOfType(component)) return component;
         return null;
-    }
-
-    public T[] GetComponents<T>()
-    {
-        var found = new List<T>();
-        foreach (var component in components)
-            if (component is T match) found.Add(match);
-        return found.ToArray();
     }
 
     public T GetComponentInChildren<T>(bool includeInactive = false)

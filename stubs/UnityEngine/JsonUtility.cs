@@ -22,11 +22,8 @@ public static class JsonUtility
     public static T FromJson<T>(string json) =>
         string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, options);
 
-    public static object FromJson(string json, Type type) =>
-        string.IsNullOrEmpty(json) ? null : JsonSerializer.Deserialize(json, type, options);
-
     /// <summary>
-    /// Drops properties (Vector3.magnitude and the like) and [NonSerialized] fields.
+    /// Drops properties (Vector3.sqrMagnitude and the like) and [NonSerialized] fields.
     /// </summary>
     private static void PublicFieldsOnly(JsonTypeInfo info)
     {

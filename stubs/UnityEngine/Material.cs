@@ -69,9 +69,7 @@ public class Material : Object
 
     public bool HasProperty(string name) => shader is not null && shader.defaults.ContainsKey(name);
     public void SetColor(string name, Color value) => colors[name] = value;
-    public Color GetColor(string name) => colors.TryGetValue(name, out var value) ? value : default;
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out var value) ? value : 0f;
 
     /// <summary>
     /// The shared material of primitives, on "HDRP/Lit".

@@ -22,20 +22,6 @@ public static class Mathf
     }
 
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Abs(float value) => Math.Abs(value);
-    public static int Abs(int value) => Math.Abs(value);
-    public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
-    public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
-    public static float Sqrt(float value) => (float)Math.Sqrt(value);
-    public static float Sin(float radians) => (float)Math.Sin(radians);
-    public static float Cos(float radians) => (float)Math.Cos(radians);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float Round(float value) => (float)Math.Round(value);
-    public static int RoundToInt(float value) => (int)Math.Round(value);
-    public static int FloorToInt(float value) => (int)Math.Floor(value);
-    public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 }

@@ -12,24 +12,11 @@ public sealed class Mesh : Object
     private int[] triangleData = Array.Empty<int>();
 
     public Bounds bounds { get; set; }
-    public int vertexCount => vertexData.Length;
 
     public Vector3[] vertices
     {
         get => (Vector3[])vertexData.Clone();
         set => vertexData = value is null ? Array.Empty<Vector3>() : (Vector3[])value.Clone();
-    }
-
-    public Vector3[] normals
-    {
-        get => (Vector3[])normalData.Clone();
-        set => normalData = value is null ? Array.Empty<Vector3>() : (Vector3[])value.Clone();
-    }
-
-    public int[] triangles
-    {
-        get => (int[])triangleData.Clone();
-        set => SetTriangleData(value ?? Array.Empty<int>());
     }
 
     public void SetVertices(List<Vector3> inVertices) => vertexData = inVertices.ToArray();

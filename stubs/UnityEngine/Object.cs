@@ -31,8 +31,6 @@ public class Object
     private protected virtual string GetName() => objectName;
     private protected virtual void SetName(string value) => objectName = value ?? "";
 
-    public int GetInstanceID() => instanceId;
-
     public static implicit operator bool(Object exists) => exists is not null && !exists.destroyed;
 
     public static bool operator ==(Object x, Object y)
@@ -66,9 +64,6 @@ public class Object
     public static void DontDestroyOnLoad(Object target) { }
 
     public static T Instantiate<T>(T original) where T : Object => Cloning.Instantiate(original, null, null, false);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloning.Instantiate(original, null, parent, false);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-        Cloning.Instantiate(original, (position, rotation), null, false);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
         Cloning.Instantiate(original, (position, rotation), parent, true);
 

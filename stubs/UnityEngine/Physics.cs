@@ -6,9 +6,7 @@ namespace UnityEngine;
 
 public enum QueryTriggerInteraction
 {
-    UseGlobal = 0,
     Ignore = 1,
-    Collide = 2,
 }
 
 public class Collider : Component
@@ -20,8 +18,6 @@ public class Collider : Component
         get => enabledState;
         set => enabledState = value;
     }
-
-    public bool isTrigger { get; set; }
 
     /// <summary>
     /// World-space box; an empty box at the object for colliders without a shape.
@@ -50,8 +46,6 @@ public class BoxCollider : Collider
 public struct RaycastHit
 {
     public Vector3 point { get; set; }
-    public float distance { get; set; }
-    public Collider collider { get; set; }
 }
 
 public static class Physics
@@ -72,22 +66,10 @@ public struct LayerMask
         ["Room"] = 8, ["InteractableObject"] = 9, ["Colliders"] = 11, ["PlaceableShipObjects"] = 26,
     };
 
-    public int value { get; set; }
-
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-
     /// <summary>
     /// -1 for a name the game does not define.
     /// </summary>
     public static int NameToLayer(string layerName) => layerName is not null && layers.TryGetValue(layerName, out var layer) ? layer : -1;
-
-    public static string LayerToName(int layer)
-    {
-        foreach (var pair in layers)
-            if (pair.Value == layer) return pair.Key;
-        return "";
-    }
 
     public static int GetMask(params string[] layerNames)
     {

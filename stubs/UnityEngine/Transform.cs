@@ -1,6 +1,5 @@
 // Stand-in for Unity's engine (Transform), written for this project: a parent/child tree holding
 // local position, rotation and scale, from which world values are computed.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine;
@@ -22,18 +21,6 @@ public class Transform : Component
     {
         get => parentTransform;
         set => SetParent(value, true);
-    }
-
-    public int childCount => children.Count;
-
-    public Transform root
-    {
-        get
-        {
-            var current = this;
-            while (current.parentTransform is not null) current = current.parentTransform;
-            return current;
-        }
     }
 
     public Vector3 localPosition
@@ -83,23 +70,11 @@ public class Transform : Component
     /// </summary>
     public Vector3 lossyScale => parentTransform is null ? localScaleValue : Vector3.Scale(parentTransform.lossyScale, localScaleValue);
 
-    public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
-
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         if (!Link(parent, worldPositionStays)) return;
         // Moving under an active parent may activate the object; pending Awakes run then.
         gameObject.WakeTree();
-    }
-
-    public Transform GetChild(int index)
-    {
-        if (index < 0 || index >= children.Count) throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
-        return children[index];
     }
 
     /// <summary>
@@ -128,8 +103,6 @@ public class Transform : Component
         var unscaled = Quaternion.Inverse(localRotationValue) * (inParent - localPositionValue);
         return Divide(unscaled, localScaleValue);
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     /// <summary>
     /// Changes the parent without running Awake; false when the parent is refused.

@@ -76,6 +76,14 @@ public class JobTests
     }
 
     [Fact]
+    public void Handshake_AClientJoiningLaterGetsTheStateOfReturnedItems()
+    {
+        var game = new GameSession();
+        game.Run("buy", "give 0 flashlight 0.3", "land", "goto 0 outside", "kill 0", "leave", "orbit", "goto 0 bin", "press 0", "join");
+        Assert.Contains(game.Items(1), item => item.Contains("Flashlight: value=0 charge=0.30") && item.Contains("inShip=True"));
+    }
+
+    [Fact]
     public void TrackDeaths_ClaimsWhatTheDeadCarriedButNotWhatTheLivingPickUp()
     {
         var game = Deployed();

@@ -32,7 +32,7 @@ public class InventoryTraversalTests
     }
 
     static readonly Dictionary<ulong, ulong> Chain = new Dictionary<ulong, ulong> { [3] = 2, [2] = 1 };
-    static readonly Dictionary<ulong, ulong> Cycle = new Dictionary<ulong, ulong> { [3] = 2, [2] = 1, [1] = 2 };
+    static readonly Dictionary<ulong, ulong> Cycle = new Dictionary<ulong, ulong> { [3] = 2, [2] = 1, [1] = 3 };
 
     static ulong? ParentIn(Dictionary<ulong, ulong> links, ulong id) => links.TryGetValue(id, out ulong p) ? p : null;
 
@@ -61,6 +61,9 @@ public class InventoryTraversalTests
     [Fact]
     public void AncestorsAllowedFailsOnCycle()
     {
-        Assert.False(InventoryTraversal.AncestorsAllowed(3, id => ParentIn(Cycle, id), id => true));
+        var asked = new List<ulong>();
+
+        Assert.False(InventoryTraversal.AncestorsAllowed(3, id => ParentIn(Cycle, id), id => { asked.Add(id); return true; }));
+        Assert.Equal(new ulong[] { 2, 1 }, asked);
     }
 }
