@@ -123,7 +123,8 @@ public sealed class Plugin : BaseUnityPlugin
         Recovery.ApplyPending();
         if (model != null && model.Root) model.Animate(Time.unscaledDeltaTime);
 
-        // Observe, late-death collection, ApplyPending and animation run every frame. The rest runs at most every 0.25 s.
+        // Observe, late-death collection, ApplyPending and animation run every frame. The rest runs
+        // at most every 0.25 s.
         if (Time.unscaledTime < nextUpdate) return;
         nextUpdate = Time.unscaledTime + .25f;
         if (active.IsServer)

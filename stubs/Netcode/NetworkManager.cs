@@ -112,14 +112,9 @@ namespace Unity.Netcode
             return stream.ToArray();
         }
 
-        /// <summary>
-        /// A frame for this peer itself waits in its own inbox like any other.
-        /// </summary>
         internal void SendFrame(ulong target, byte[] frame)
         {
-            if (!IsListening) return;
-            if (target == LocalClientId) Transport.Receive(LocalClientId, frame);
-            else Transport.Send(target, frame);
+            if (IsListening) Transport.Send(target, frame);
         }
 
         /// <summary>
