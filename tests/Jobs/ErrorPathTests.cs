@@ -59,6 +59,16 @@ public class ErrorPathTests
     }
 
     [Fact]
+    public void TrackDeaths_RecentDropsOutsideTheShipCountButNotThoseInside()
+    {
+        var game = Deployed();
+        game.Run("give 1 flashlight", "drop 1", "give 1 shovel", "land", "goto 1 outside", "drop 1", "kill 1");
+        Assert.NotNull(Line(game.Lines, "Death confirmed for client 1: tracking 1 items"));
+        game.Run("leave");
+        Assert.Equal(new[] { "Flashlight" }, game.Items().Select(item => item.Split(' ', 2)[1].Split(':')[0]));
+    }
+
+    [Fact]
     public void TrackDeaths_ClaimsOutliveRevivalButNotANewMission()
     {
         var game = Deployed();
