@@ -118,7 +118,7 @@ public static class PeerGame
 
     static string Describe(GrabbableObject item)
     {
-        var bag = UnityEngine.Object.FindObjectsOfType<BeltBagItem>().FirstOrDefault(candidate => candidate.objectsInBag.Contains(item));
+        var bag = BeltBagItem.Holding(item);
         var holder = item.playerHeldBy ? item.playerHeldBy.playerUsername : bag ? "bag " + bag.NetworkObjectId : "-";
         var charge = item.insertedBattery != null ? item.insertedBattery.charge.ToString("0.00", CultureInfo.InvariantCulture) : "-";
         return $"{item.NetworkObjectId} {item.itemProperties.itemName}: value={item.scrapValue} charge={charge} data={item.GetItemDataToSave()} inShip={item.isInShipRoom} holder={holder}";

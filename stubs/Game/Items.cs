@@ -2,6 +2,7 @@
 // battery, scrap value and saved data, and the few item kinds the plug-in tells apart.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -72,6 +73,11 @@ public class GrabbableObject : NetworkBehaviour
 public class BeltBagItem : GrabbableObject
 {
     public List<GrabbableObject> objectsInBag = new List<GrabbableObject>();
+
+    /// <summary>
+    /// The belt bag the item is in, if any.
+    /// </summary>
+    public static BeltBagItem Holding(GrabbableObject item) => FindObjectsOfType<BeltBagItem>().FirstOrDefault(bag => bag.objectsInBag.Contains(item));
 
     public void PutObjectInBagClientRpc(NetworkObjectReference stored)
     {

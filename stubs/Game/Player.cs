@@ -16,12 +16,14 @@ namespace GameNetcodeStuff
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject ItemOnlySlot;
 
+        IEnumerable<GrabbableObject> Held() => ItemSlots.Append(ItemOnlySlot).Where(item => item);
+
         /// <summary>
         /// Every item the player carries, belt bag contents included.
         /// </summary>
         internal IEnumerable<GrabbableObject> Carried()
         {
-            foreach (var item in ItemSlots.Append(ItemOnlySlot).Where(item => item))
+            foreach (var item in Held())
             {
                 yield return item;
                 if (item is BeltBagItem bag) foreach (var inside in bag.objectsInBag.Where(inside => inside)) yield return inside;
@@ -64,7 +66,7 @@ namespace GameNetcodeStuff
         void DropAll()
         {
             var ship = StartOfRound.Instance.elevatorTransform;
-            foreach (var item in ItemSlots.Append(ItemOnlySlot).Where(item => item))
+            foreach (var item in Held())
             {
                 item.isHeld = false; item.playerHeldBy = null; item.parentObject = null;
                 item.transform.SetParent(isInHangarShipRoom ? ship : null, true);
@@ -95,7 +97,7 @@ namespace GameNetcodeStuff
             if (SendServerRpc(new object[] { grabbedObject })) return;
             grabbedObject.TryGet(out var found);
             var item = found ? found.GetComponent<GrabbableObject>() : null;
-            bool valid = !isPlayerDead && item && !item.isHeld && !FindObjectsOfType<BeltBagItem>().Any(bag => bag.objectsInBag.Contains(item))
+            bool valid = !isPlayerDead && item && !item.isHeld && !BeltBagItem.Holding(item)
                 && (item is BeltBagItem && !ItemOnlySlot || FreeSlot() >= 0);
             if (valid) found.ChangeOwnership(OwnerClientId);
             GrabObjectClientRpc(valid, grabbedObject);

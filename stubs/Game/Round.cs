@@ -141,13 +141,15 @@ public class StartOfRound : NetworkBehaviour
     /// The host tells every peer who is connected, the credits, the ship's flags and which
     /// unlockables are bought and stored.
     /// </summary>
-    internal void SyncShipState()
-    {
-        var unlockables = unlockablesList.unlockables;
+    internal void SyncShipState() =>
         SyncShipStateClientRpc(NetworkManager.ConnectedClientsIds.ToArray(), FindObjectOfType<Terminal>().groupCredits, inShipPhase, shipHasLanded, shipIsLeaving,
-            Enumerable.Range(0, unlockables.Count).Where(id => unlockables[id].hasBeenUnlockedByPlayer).ToArray(),
-            Enumerable.Range(0, unlockables.Count).Where(id => unlockables[id].inStorage).ToArray());
-    }
+            UnlockableIds(unlockable => unlockable.hasBeenUnlockedByPlayer), UnlockableIds(unlockable => unlockable.inStorage));
+
+    /// <summary>
+    /// The ids of the unlockables that are bought, stored or the like.
+    /// </summary>
+    internal int[] UnlockableIds(Func<UnlockableItem, bool> which) =>
+        Enumerable.Range(0, unlockablesList.unlockables.Count).Where(id => which(unlockablesList.unlockables[id])).ToArray();
 
     public void SyncShipStateClientRpc(ulong[] connected, int credits, bool inOrbit, bool landed, bool leaving, int[] unlocked, int[] stored)
     {
@@ -254,8 +256,8 @@ public class GameNetworkManager : MonoBehaviour
         var round = StartOfRound.Instance;
         var unlockables = round.unlockablesList.unlockables;
         ES3.Save("Ship.Credits", FindObjectOfType<Terminal>().groupCredits, currentSaveFileName);
-        ES3.Save("Ship.Unlocked", Enumerable.Range(0, unlockables.Count).Where(id => unlockables[id].hasBeenUnlockedByPlayer).ToArray(), currentSaveFileName);
-        ES3.Save("Ship.Stored", Enumerable.Range(0, unlockables.Count).Where(id => unlockables[id].inStorage).ToArray(), currentSaveFileName);
+        ES3.Save("Ship.Unlocked", round.UnlockableIds(unlockable => unlockable.hasBeenUnlockedByPlayer), currentSaveFileName);
+        ES3.Save("Ship.Stored", round.UnlockableIds(unlockable => unlockable.inStorage), currentSaveFileName);
         var placements = new Dictionary<string, float[]>();
         for (int id = 0; id < unlockables.Count; id++)
             if (unlockables[id].hasBeenMoved && StartOfRound.FindPlaced(id) is { } placed)
