@@ -34,7 +34,6 @@ public sealed class Session
         public Action<ulong, byte[]> Receive;
         public Action<float> Step;
         public Func<string[], string> Run;
-        public readonly Queue<(ulong sender, byte[] frame)> Inbox = new Queue<(ulong, byte[])>();
     }
 
     readonly SortedDictionary<ulong, Peer> peers = new SortedDictionary<ulong, Peer>();
@@ -52,7 +51,7 @@ public sealed class Session
     void Start(ulong id)
     {
         var peer = peers[id] = new Peer();
-        Action<ulong, byte[]> send = (target, frame) => { if (peers.TryGetValue(target, out var to)) to.Inbox.Enqueue((id, frame)); };
+        Action<ulong, byte[]> send = (target, frame) => { if (peers.TryGetValue(target, out var to)) to.Receive(id, frame); };
         var entry = new PeerContext().LoadFromAssemblyPath(typeof(Session).Assembly.Location).GetType(typeof(PeerGame).FullName).GetMethod(nameof(PeerGame.Start));
         var parts = (Delegate[])entry.Invoke(null, new object[] { id, folder, save, output, send });
         peer.Receive = (Action<ulong, byte[]>)parts[0];
@@ -63,11 +62,7 @@ public sealed class Session
     void RunFrames(float seconds)
     {
         for (int frame = 0; frame < Math.Round(seconds / FrameTime); frame++)
-            foreach (var peer in peers.Values.ToArray())
-            {
-                while (peer.Inbox.TryDequeue(out var message)) peer.Receive(message.sender, message.frame);
-                peer.Step(FrameTime);
-            }
+            foreach (var peer in peers.Values.ToArray()) peer.Step(FrameTime);
     }
 
     /// <summary>
