@@ -53,7 +53,7 @@ internal sealed class DispenserSnapshot
         // Price must lie in 100..1000 and the fee percent at most 50. A fee needs a non-zero
         // percent.
         if (value.Price < 100 || value.Price > 1000) return false;
-        if (value.FeePercent > 50 || value.Fee < 0 || (value.FeePercent == 0 && value.Fee != 0)) return false;
+        if (value.FeePercent > RecoveryFee.MaxPercent || value.Fee < 0 || (value.FeePercent == 0 && value.Fee != 0)) return false;
         // A NaN or infinite pose would corrupt the local transform, so it fails the whole
         // snapshot.
         foreach (var number in new[] { value.X, value.Y, value.Z, value.Pitch, value.Yaw, value.Roll })

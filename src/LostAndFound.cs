@@ -77,7 +77,7 @@ public sealed class Plugin : BaseUnityPlugin
             "Host: purchase price of the Lost and Found bin in credits.", new AcceptableValueRange<int>(100, 1000)));
         feeConfig = Config.Bind("Recovery", "RecoveryFeePercent", 0, new ConfigDescription(
             "Host: percentage of each recovered item's store price charged to the group's credits when the bin is emptied. 0 = free (off).",
-            new AcceptableValueRange<int>(0, 50)));
+            new AcceptableValueRange<int>(0, RecoveryFee.MaxPercent)));
         weaponsConfig = Config.Bind("Recovery", "RecoverWeapons", true,
             "Host: also recover shotguns (with loaded shells), shotgun shells and kitchen knives dropped by dead players.");
         // Binding and then removing the old entry drops it from the saved config file. The delay
@@ -94,7 +94,7 @@ public sealed class Plugin : BaseUnityPlugin
         var runner = new GameObject("LostAndFound.Runner") { hideFlags = HideFlags.HideAndDontSave };
         DontDestroyOnLoad(runner);
         runner.AddComponent<Runner>();
-        Logger.LogInfo("Lost and Found 0.2.7 loaded. Install on host AND all clients, with LethalLib.");
+        Logger.LogInfo($"Lost and Found {Version} loaded. Install on host AND all clients, with LethalLib.");
     }
 
     internal void Tick()
@@ -154,7 +154,7 @@ public sealed class Plugin : BaseUnityPlugin
             nextHello = Time.unscaledTime + 2f;
             // 4 bytes hold the int protocol number. The host accepts only protocol 6.
             using var writer = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
-            int protocol = 6;
+            int protocol = DispenserSnapshot.Protocol;
             writer.WriteValueSafe(in protocol);
             active.CustomMessagingManager.SendNamedMessage(Hello, NetworkManager.ServerClientId, writer);
         }
@@ -191,7 +191,7 @@ public sealed class Plugin : BaseUnityPlugin
         // The reason is logged at most every 20 s, or at once when it changes.
         if (!active.IsServer && (!haveSettings || !hostHasFurniture || !furniture))
         {
-            var diagnostic = !haveSettings ? "waiting for host handshake (confirm every player uses 0.2.7)"
+            var diagnostic = !haveSettings ? $"waiting for host handshake (confirm every player uses {Version})"
                 : !hostHasFurniture ? "host reports no deployed Lost and Found"
                 : $"waiting for network object {hostFurnitureId}; check matching mods/dependencies and prefab registration";
             if (Time.unscaledTime >= nextDiagnostic || diagnostic != lastWaitReason)
@@ -283,7 +283,7 @@ public sealed class Plugin : BaseUnityPlugin
             X = position.x, Y = position.y, Z = position.z, Pitch = rotation.x, Yaw = rotation.y, Roll = rotation.z
         }.Encode();
         // The 48-byte buffer must match the fixed 48-byte read in ReceiveSettings.
-        using var writer = new FastBufferWriter(48, Unity.Collections.Allocator.Temp);
+        using var writer = new FastBufferWriter(DispenserSnapshot.Size, Unity.Collections.Allocator.Temp);
         writer.WriteBytesSafe(bytes);
         network.CustomMessagingManager.SendNamedMessage(Settings, client, writer);
     }
@@ -292,7 +292,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         if (!network || !network.IsServer || !network.ConnectedClients.ContainsKey(sender) || !reader.TryBeginRead(4)) return;
         reader.ReadValueSafe(out int protocol);
-        if (protocol == 6)
+        if (protocol == DispenserSnapshot.Protocol)
         {
             // Every valid hello gets a fresh state snapshot. Only the first hello from a client
             // logs and sends pending recovery data, so the 2-second hellos do not resend it.
@@ -305,7 +305,7 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void ReceiveSettings(ulong sender, FastBufferReader reader)
     {
-        const int bytes = 48;
+        const int bytes = DispenserSnapshot.Size;
         // Settings are accepted only from the server, and only when a full 48-byte payload is
         // present. Anything else leaves the previous settings unchanged.
         if (!network || network.IsServer || sender != NetworkManager.ServerClientId || !DispenserSnapshot.HasPayload(reader.Length, reader.Position) || !reader.TryBeginRead(bytes)) return;
