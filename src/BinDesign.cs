@@ -170,9 +170,9 @@ namespace LostAndFound {
             // hinge.
             Add("Hinge barrel", BinMaterial.Dark, BinPivot.Root, BinMesh.Cylinder(BeadRadius, 0.130f, 0.002f, 16)
                 .Transformed(Matrix4x4.CreateRotationZ(MathF.PI / 2f) * Matrix4x4.CreateTranslation(LidHinge)));
-            foreach (float z in new[] { -0.050f, 0.050f }) {
+            foreach (float x in new[] { -0.050f, 0.050f }) {
                 Add("Hinge bracket", BinMaterial.Dark, BinPivot.Root, BinMesh.Box(
-                    new Vector3(z, LidHinge.Y - 0.018f, LidHinge.Z - 0.019f), new Vector3(0.026f, 0.042f, 0.038f)));
+                    new Vector3(x, LidHinge.Y - 0.018f, LidHinge.Z - 0.019f), new Vector3(0.026f, 0.042f, 0.038f)));
             }
 
             const int domeRings = 16;

@@ -51,9 +51,9 @@ internal static class Furniture
         placeable.overrideWallOffset = true; placeable.wallOffset = .18f;
         Prefab.AddComponent<FurnitureMarker>();
         var child = new GameObject("Empty bin interaction"); child.transform.SetParent(Prefab.transform, false);
-        var layer2 = LayerMask.NameToLayer("InteractableObject");
+        var interactableLayer = LayerMask.NameToLayer("InteractableObject");
         // Falls back to layer 9 when the named layer does not exist.
-        child.layer = layer2 >= 0 ? layer2 : 9; child.tag = "InteractTrigger"; child.AddComponent<BinMarker>();
+        child.layer = interactableLayer >= 0 ? interactableLayer : 9; child.tag = "InteractTrigger"; child.AddComponent<BinMarker>();
         child.AddComponent<BoxCollider>().size = new Vector3(.56f, .76f, .56f);
         var trigger = child.AddComponent<InteractTrigger>();
         // Every event is created up front so listeners can be added later without a null check.
