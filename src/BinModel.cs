@@ -166,8 +166,7 @@ internal sealed class BinModel : IDisposable
     }
     internal void SetFee(int fee, int credits)
     {
-        var line = RecoveryFee.HoverLine(fee, credits);
-        var next = HoverTip + line;
+        var next = HoverTip + RecoveryFee.HoverLine(fee, credits);
         // Assigns only on change, so repeated calls with the same fee leave the tip untouched.
         if (trigger.hoverTip != next) trigger.hoverTip = next;
     }

@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -313,7 +312,6 @@ public sealed class Plugin : BaseUnityPlugin
         var data = new byte[bytes];
         reader.ReadBytesSafe(ref data, bytes);
         if (!DispenserSnapshot.TryDecode(data, out DispenserSnapshot snapshot)) return;
-        bool enabled = snapshot.Enabled;
         bool available = snapshot.Available;
         ulong netId = snapshot.NetworkId;
         var position = new Vector3(snapshot.X, snapshot.Y, snapshot.Z);
@@ -323,7 +321,7 @@ public sealed class Plugin : BaseUnityPlugin
         // an unapplied move pending even if a later snapshot matches the stored values.
         bool placementChanged = !haveSettings || available != hostHasFurniture || netId != hostFurnitureId ||
                                 position != hostPositionOffset || rotation != hostRotationOffset;
-        activeEnabled = enabled; hostHasFurniture = available; hostHasContents = snapshot.HasContents;
+        activeEnabled = snapshot.Enabled; hostHasFurniture = available; hostHasContents = snapshot.HasContents;
         hostPrice = snapshot.Price; hostFee = snapshot.Fee;
         hostFurnitureId = netId; hostPositionOffset = position; hostRotationOffset = rotation;
         applyHostPlacement |= placementChanged;

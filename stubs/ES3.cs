@@ -1,6 +1,5 @@
 // Stand-in for Easy Save (ES3): each save file is one JSON object of keys and values, kept under
 // the game folder, so saved values persist from one run to the next.
-using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -3,7 +3,6 @@
 // game's ServerRpc and ClientRpc methods go over the transport through SendServerRpc and
 // SendClientRpc.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
