@@ -187,7 +187,7 @@ namespace Unity.Netcode
                     if (SpawnManager.SpawnedObjects.TryGetValue(reader.ReadUInt64(), out var despawned)) despawned.Unregister(reader.ReadBoolean());
                     break;
                 case Kind.Owner when !IsServer:
-                    if (SpawnManager.SpawnedObjects.TryGetValue(reader.ReadUInt64(), out var owned2)) owned2.Owner = reader.ReadUInt64();
+                    if (SpawnManager.SpawnedObjects.TryGetValue(reader.ReadUInt64(), out var transferred)) transferred.Owner = reader.ReadUInt64();
                     break;
                 case Kind.Rpc:
                     NetworkBehaviour.Receive(this, reader);
